@@ -125,10 +125,7 @@ namespace mailsend
                                     int loopTo = checked((int)Math.Round(Conversion.Val(Enumerable.Count(attacments) - 1)));
                                     for (int filecnt = 0; filecnt <= loopTo; filecnt++)
                                     {
-                                        // Existence is tested on the untrimmed name but the file
-                                        // is opened with the trimmed one. A name with a space
-                                        // after "~" fails this test and is logged as not found.
-                                        if (System.IO.File.Exists(attacments[filecnt]))
+                                        if (System.IO.File.Exists(Strings.Trim(attacments[filecnt])))
                                         {
                                             LogFileWriter.WriteLine("attaching " + attacments[filecnt]);
                                             System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(Strings.Trim(attacments[filecnt]));
