@@ -198,7 +198,6 @@ namespace mailsend
                             Console.WriteLine("Sending email to " + columns[0].ToString() + "  " + columns[2]);
                             SmtpClient.Send(SmtpMessage);
                             LogFileWriter.WriteLine("Email Sent " + columns[0].ToString() + " " + columns[2]);
-                            LogFileWriter.WriteLine(SmtpClient.ServicePoint.ConnectionName);
                         }
                         catch (System.Net.Mail.SmtpException ex)
                         {
