@@ -16,6 +16,7 @@ namespace mailsend.Tests
     public sealed class MailServer : IDisposable
     {
         public readonly string Root;
+        public readonly string Configuration;
         public readonly string Folder;
         public readonly int Port;
         private readonly Process Server;
@@ -34,10 +35,10 @@ namespace mailsend.Tests
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
-            // bin/<configuration>/net10.0: the stand-in is built in the same configuration.
-            string configuration = output.Parent.Name;
+            // bin/<configuration>/net10.0: the program and the stand-in are built in the same one.
+            Configuration = output.Parent.Name;
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (string arg in new[] { Path.Combine(Root, "stubs", "smtp", "bin", configuration, "net10.0", "smtp.dll"), Port.ToString(), Folder, "me@example.com", "secret" })
+            foreach (string arg in new[] { Path.Combine(Root, "stubs", "smtp", "bin", Configuration, "net10.0", "smtp.dll"), Port.ToString(), Folder, "me@example.com", "secret" })
             {
                 start.ArgumentList.Add(arg);
             }
@@ -77,7 +78,7 @@ namespace mailsend.Tests
         {
             var before = Directory.GetFiles(Server.Folder, "*.eml").ToHashSet();
             var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, WorkingDirectory = WorkFolder };
-            start.ArgumentList.Add(Path.Combine(Server.Root, "src", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net48", "mailsend.exe"));
+            start.ArgumentList.Add(Path.Combine(Server.Root, "src", "bin", Server.Configuration, "net48", "mailsend.exe"));
             foreach (string arg in args)
             {
                 start.ArgumentList.Add(arg);
