@@ -28,7 +28,7 @@ namespace smtp
 
             // A self-signed certificate for localhost, made anew at each start. Its PEM file lets a
             // client such as Mono trust it. Mono's trust store files certificates by a hash of the
-            // subject, so each one gets a subject of its own to replace the last one there.
+            // subject and keeps the first one under a hash, so each one gets a subject of its own.
             using RSA key = RSA.Create(2048);
             var request = new CertificateRequest("CN=localhost, SERIALNUMBER=" + Guid.NewGuid().ToString("N"), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var names = new SubjectAlternativeNameBuilder();
