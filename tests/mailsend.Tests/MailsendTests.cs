@@ -37,11 +37,7 @@ namespace mailsend.Tests
 
             // bin/<configuration>/net10.0: the program and the stand-in are built in the same one.
             Configuration = output.Parent.Name;
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (string arg in new[] { Path.Combine(Root, "stubs", "smtp", "bin", Configuration, "net10.0", "smtp.dll"), Port.ToString(), Folder, "me@example.com", "secret" })
-            {
-                start.ArgumentList.Add(arg);
-            }
+            var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(Root, "stubs", "smtp", "bin", Configuration, "net10.0", "smtp.dll"), Port.ToString(), Folder, "me@example.com", "secret" }) { RedirectStandardOutput = true };
             start.Environment["OPENSSL_CONF"] = Path.Combine(Root, "stubs", "smtp", "openssl.cnf");
             Server = Process.Start(start);
             string line = Server.StandardOutput.ReadLine();
@@ -77,12 +73,7 @@ namespace mailsend.Tests
         private (string Printed, string Log, List<string> Delivered) Run(params string[] args)
         {
             var before = Directory.GetFiles(Server.Folder, "*.eml").ToHashSet();
-            var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, WorkingDirectory = WorkFolder };
-            start.ArgumentList.Add(Path.Combine(Server.Root, "src", "bin", Server.Configuration, "net48", "mailsend.exe"));
-            foreach (string arg in args)
-            {
-                start.ArgumentList.Add(arg);
-            }
+            var start = new ProcessStartInfo("mono", args.Prepend(Path.Combine(Server.Root, "src", "bin", Server.Configuration, "net48", "mailsend.exe"))) { RedirectStandardOutput = true, WorkingDirectory = WorkFolder };
             start.Environment["MONO_IOMAP"] = "all";
             using Process mailsend = Process.Start(start);
             string printed = mailsend.StandardOutput.ReadToEnd();
