@@ -38,7 +38,7 @@ namespace mailsend
                 data = sr.ReadLine();
                 // The header line is split on "~" into five fields: account, password, server,
                 // port and log path. If there are fewer fields, indexing throws and the outer
-                // catch reports it as a missing input file.
+                // catch reports the error.
                 wtexts = Strings.Split(data, "~");
                 string[] columns = new string[] { };
                 string username = wtexts[0];
@@ -213,9 +213,16 @@ namespace mailsend
             }
             catch (Exception ex)
             {
-                // Every failure outside the per-email handlers ends up here, so this message may
-                // appear even when the file exists.
-                Console.WriteLine("Unable to find " + EmailTxtFile);
+                // Every failure outside the per-email handlers ends up here. Only an input file that
+                // is not there is reported as missing; any other failure prints its own message.
+                if (System.IO.File.Exists(EmailTxtFile))
+                {
+                    Console.WriteLine("Unable to process " + EmailTxtFile + " " + ex.Message);
+                }
+                else
+                {
+                    Console.WriteLine("Unable to find " + EmailTxtFile);
+                }
             }
         }
     }

@@ -164,7 +164,7 @@ namespace mailsend.Tests
             Assert.Contains("Unable to find \\Emails\\Email.Txt", Run().Printed);
 
             var result = Send(Header(port: "smtp"), "a@x.org||One|body");
-            Assert.Contains("Unable to find Email.Txt", result.Printed);
+            Assert.Contains("Unable to process Email.Txt Conversion from string \"smtp\"", result.Printed);
             Assert.Null(result.Log);
             Assert.Empty(result.Delivered);
         }
