@@ -34,7 +34,7 @@ namespace mailsend
             {
                 string data = null;
                 string[] wtexts = null;
-                System.IO.StreamReader sr = new System.IO.StreamReader(EmailTxtFile);
+                using System.IO.StreamReader sr = new System.IO.StreamReader(EmailTxtFile);
                 data = sr.ReadLine();
                 // The header line is split on "~" into five fields: account, password, server,
                 // port and log path. If there are fewer fields, indexing throws and the outer
@@ -51,7 +51,7 @@ namespace mailsend
 
                 // The false argument overwrites the log on every run, so results from earlier runs
                 // are lost.
-                System.IO.StreamWriter LogFileWriter = new System.IO.StreamWriter(LogFile, false);
+                using System.IO.StreamWriter LogFileWriter = new System.IO.StreamWriter(LogFile, false);
 
                 // Every line after the header is one email. Peek returns -1 at end of file, which
                 // ends the loop.
@@ -206,8 +206,8 @@ namespace mailsend
                         }
                     }
                 }
-                // These close calls run only on a normal finish. After an outer exception, both
-                // streams stay open and buffered log lines may be lost.
+                // These close calls run on a normal finish. After an outer exception the using
+                // declarations close both streams, so the log keeps the lines written before it.
                 sr.Close();
                 LogFileWriter.Close();
             }

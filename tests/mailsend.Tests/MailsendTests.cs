@@ -167,6 +167,13 @@ namespace mailsend.Tests
             Assert.Contains("Unable to process Email.Txt Conversion from string \"smtp\"", result.Printed);
             Assert.Null(result.Log);
             Assert.Empty(result.Delivered);
+
+            // A failure after the log is opened keeps the lines written before it.
+            File.WriteAllText(Path.Combine(WorkFolder, "x.txt"), "file");
+            result = Send(Header(port: "0"), "a@x.org|x.txt|One|body");
+            Assert.Contains("Unable to process Email.Txt", result.Printed);
+            Assert.Contains("attaching x.txt", result.Log);
+            Assert.Empty(result.Delivered);
         }
     }
 }
