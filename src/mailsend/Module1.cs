@@ -70,7 +70,10 @@ namespace mailsend
                     if (data.Length > 5)
                     {
                         // process email  
-                        System.Net.Mail.MailMessage SmtpMessage = new System.Net.Mail.MailMessage();
+                        using System.Net.Mail.MailMessage SmtpMessage = new System.Net.Mail.MailMessage();
+                        // Mono's MailMessage.Dispose leaves the attachments open, so their files
+                        // are closed through the collection too, on every path out of this email.
+                        using System.Net.Mail.AttachmentCollection SmtpAttachments = SmtpMessage.Attachments;
 
                         try
                         {

@@ -68,12 +68,13 @@ namespace mailsend.Tests
 
         /// <summary>
         /// Runs mailsend under Mono in the work folder, as its users do, and returns what it
-        /// printed, its log and the messages the server received during the run.
+        /// printed, its log and the messages the server received during the run. The run may open
+        /// few files, so that files it leaves open soon make it fail.
         /// </summary>
         private (string Printed, string Log, List<string> Delivered) Run(params string[] args)
         {
             var before = Directory.GetFiles(Server.Folder, "*.eml").ToHashSet();
-            var start = new ProcessStartInfo("mono", args.Prepend(Path.Combine(Server.Root, "src", "bin", Server.Configuration, "net48", "mailsend.exe"))) { RedirectStandardOutput = true, WorkingDirectory = WorkFolder };
+            var start = new ProcessStartInfo("prlimit", new[] { "--nofile=32", "mono", Path.Combine(Server.Root, "src", "bin", Server.Configuration, "net48", "mailsend.exe") }.Concat(args)) { RedirectStandardOutput = true, WorkingDirectory = WorkFolder };
             start.Environment["MONO_IOMAP"] = "all";
             using Process mailsend = Process.Start(start);
             string printed = mailsend.StandardOutput.ReadToEnd();
@@ -120,13 +121,16 @@ namespace mailsend.Tests
         [Fact]
         public void SkipsFaultyEmailsAndSendsTheRest()
         {
-            var result = Send(Header(),
+            File.WriteAllText(Path.Combine(WorkFolder, "x.txt"), "kept file");
+            var result = Send(new[] { Header(),
                 "nobody~ nowhere|| No receiver|body",
                 "a@x.org|",
                 "a@x.org||No body",
                 "a@x.org|missing.txt|Missing file|body",
-                "a@b.c",
-                "d@x.org||Good|body");
+                "a@b.c" }
+                // Skipped emails with an attachment each, more than the run may keep open.
+                .Concat(Enumerable.Repeat("nobody|x.txt|Skipped|body", 40))
+                .Append("d@x.org|x.txt|Good|body").ToArray());
 
             Assert.Contains("Receiver Email id not valid nobody~ nowhere", result.Log);
             Assert.Contains("subject column is not valid a@x.org|\n", result.Log);
@@ -135,7 +139,9 @@ namespace mailsend.Tests
             Assert.DoesNotContain("a@b.c", result.Log);
             Assert.Equal(2, result.Delivered.Count);
             Assert.DoesNotContain("filename=", Find(result.Delivered, "Missing file"));
-            Assert.Contains("To: d@x.org\r\n", Find(result.Delivered, "Good"));
+            string good = Find(result.Delivered, "Good");
+            Assert.Contains("To: d@x.org\r\n", good);
+            Assert.Contains("filename=x.txt", good);
         }
 
         [Fact]
