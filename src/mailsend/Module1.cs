@@ -121,24 +121,24 @@ namespace mailsend
                             if (columns[1].Trim().Length > 0)
                             {
                                 // attachments available
-                                var attacments = Strings.Split(columns[1], "~");
+                                var attachments = Strings.Split(columns[1], "~");
                                 {
                                     // This is the last index of the attachment list. For
                                     // "a.pdf~b.txt" it is 1, so both entries are visited.
-                                    int loopTo = checked((int)Math.Round(Conversion.Val(Enumerable.Count(attacments) - 1)));
+                                    int loopTo = checked((int)Math.Round(Conversion.Val(Enumerable.Count(attachments) - 1)));
                                     for (int filecnt = 0; filecnt <= loopTo; filecnt++)
                                     {
-                                        if (System.IO.File.Exists(Strings.Trim(attacments[filecnt])))
+                                        if (System.IO.File.Exists(Strings.Trim(attachments[filecnt])))
                                         {
-                                            LogFileWriter.WriteLine("attaching " + attacments[filecnt]);
-                                            System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(Strings.Trim(attacments[filecnt]));
-                                            LogFileWriter.WriteLine("attached " + attacments[filecnt]);
+                                            LogFileWriter.WriteLine("attaching " + attachments[filecnt]);
+                                            System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(Strings.Trim(attachments[filecnt]));
+                                            LogFileWriter.WriteLine("attached " + attachments[filecnt]);
                                             SmtpMessage.Attachments.Add(attachment);
-                                            LogFileWriter.WriteLine("attached in mymail " + attacments[filecnt]);
+                                            LogFileWriter.WriteLine("attached in mymail " + attachments[filecnt]);
                                         }
                                         else
                                         {
-                                            LogFileWriter.WriteLine("file not found " + attacments[filecnt]);
+                                            LogFileWriter.WriteLine("file not found " + attachments[filecnt]);
                                         }
                                     }
                                 }
