@@ -1,7 +1,6 @@
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System;
-using System.Linq;
 
 namespace mailsend
 {
@@ -123,10 +122,7 @@ namespace mailsend
                                 // attachments available
                                 var attachments = Strings.Split(columns[1], "~");
                                 {
-                                    // This is the last index of the attachment list. For
-                                    // "a.pdf~b.txt" it is 1, so both entries are visited.
-                                    int loopTo = checked((int)Math.Round(Conversion.Val(Enumerable.Count(attachments) - 1)));
-                                    for (int filecnt = 0; filecnt <= loopTo; filecnt++)
+                                    for (int filecnt = 0; filecnt < attachments.Length; filecnt++)
                                     {
                                         if (System.IO.File.Exists(Strings.Trim(attachments[filecnt])))
                                         {
@@ -158,10 +154,9 @@ namespace mailsend
                             var receivers = Strings.Split(columns[0], "~");
                             bool IsItemAdded = false;
                             {
-                                int loopTo1 = checked((int)Math.Round(Conversion.Val(Enumerable.Count(receivers) - 1)));
-                                for (int rc = 0; rc <= loopTo1; rc++)
+                                for (int rc = 0; rc < receivers.Length; rc++)
                                 {
-                                    string rid = (string)receivers[rc];
+                                    string rid = receivers[rc];
                                     // Entries without "@" are dropped silently. If the address
                                     // parser rejects an entry, the catch below skips the whole
                                     // email.
