@@ -32,21 +32,21 @@ namespace mailsend
             try
             {
                 string data = null;
-                string[] headerFields = null;
+                string[] wtexts = null;
                 using System.IO.StreamReader sr = new System.IO.StreamReader(EmailTxtFile);
                 data = sr.ReadLine();
                 // The header line is split on "~" into five fields: account, password, server,
                 // port and log path. If there are fewer fields, indexing throws and the outer
                 // catch reports the error.
-                headerFields = Strings.Split(data, "~");
+                wtexts = Strings.Split(data, "~");
                 string[] columns = new string[] { };
-                string username = headerFields[0];
-                string password = headerFields[1];
-                string smtpserver = headerFields[2];
+                string username = wtexts[0];
+                string password = wtexts[1];
+                string smtpserver = wtexts[2];
                 // A port that cannot be converted throws here, before the log file is opened, so
                 // nothing is written to the log for that failure.
-                int PortNumber = Conversions.ToInteger(headerFields[3]);
-                LogFile = headerFields[4];
+                int PortNumber = Conversions.ToInteger(wtexts[3]);
+                LogFile = wtexts[4];
 
                 // The false argument overwrites the log on every run, so results from earlier runs
                 // are lost.
